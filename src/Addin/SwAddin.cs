@@ -208,6 +208,12 @@ namespace SolidWorksModifyRecord.Addin
             }
         }
 
+        /// <summary>四个命令的启用方法：返回 1，告诉 SolidWorks 命令始终可用。</summary>
+        public int EnableAlways()
+        {
+            return 1;
+        }
+
         /// <summary>用记事本打开运行日志</summary>
         public void OnOpenLog()
         {

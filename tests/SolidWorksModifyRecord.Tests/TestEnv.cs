@@ -1,0 +1,95 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using SolidWorksModifyRecord.Core;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SolidWorksModifyRecord.Tests
+{
+    /// <summary>A temporary HOME and XDG_CONFIG_HOME, so no real settings.ini, log or database is touched.</summary>
+    public static class TestEnv
+    {
+        public static readonly string Home = Path.Combine(Path.GetTempPath(), "swmr-test-" + Guid.NewGuid().ToString("N"));
+
+        static TestEnv()
+        {
+            Directory.CreateDirectory(Home);
+            Environment.SetEnvironmentVariable("HOME", Home);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
+        }
+
+        /// <summary>Empties the data folders and the loaded settings, and returns a scratch folder.</summary>
+        public static string Reset()
+        {
+            foreach (string d in new[] { AppPaths.DataDir, Path.GetDirectoryName(AppPaths.DocumentDb) })
+                if (Directory.Exists(d)) Directory.Delete(d, true);
+            Settings.Load();
+            string scratch = Path.Combine(Home, "scratch-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(scratch);
+            return scratch;
+        }
+    }
+
+    /// <summary>Answers the modal dialogs that the code under test opens, in order, from a UI timer.</summary>
+    public sealed class Dialogs : IDisposable
+    {
+        private readonly Timer _timer = new Timer { Interval = 50 };
+        private readonly Action<Form>[] _steps;
+        private Form _last;
+        private int _next;
+        private DateTime _deadline = DateTime.Now.AddSeconds(20);
+
+        public Dialogs(params Action<Form>[] steps)
+        {
+            _steps = steps;
+            _timer.Tick += OnTick;
+            _timer.Start();
+        }
+
+        public int Answered { get { return _next; } }
+
+        private void OnTick(object sender, EventArgs e)
+        {
+            Form top = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.Modal);
+            if (top == null || top == _last) { if (DateTime.Now > _deadline && top != null) top.Close(); return; }
+            _last = top;
+            if (_next >= _steps.Length) { top.Close(); return; }
+            top.BeginInvoke(_steps[_next++], top);
+        }
+
+        public void Dispose()
+        {
+            _timer.Dispose();
+        }
+
+        /// <summary>Presses the button of a message box or dialog that carries this text or result.</summary>
+        public static void Press(Form f, DialogResult result)
+        {
+            Button b = All<Button>(f).First(x => x.DialogResult == result || f.AcceptButton == x && result == DialogResult.OK);
+            b.PerformClick();
+        }
+
+        public static void Press(Form f, string text)
+        {
+            All<Button>(f).First(x => x.Text == text).PerformClick();
+        }
+
+        public static T Field<T>(object o, string name)
+        {
+            return (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
+        }
+
+        public static System.Collections.Generic.IEnumerable<T> All<T>(Control root) where T : Control
+        {
+            foreach (Control c in root.Controls)
+            {
+                if (c is T t) yield return t;
+                foreach (T x in All<T>(c)) yield return x;
+            }
+        }
+    }
+}
