@@ -10,16 +10,20 @@ using Xunit;
 
 namespace SolidWorksModifyRecord.Tests
 {
-    /// <summary>A temporary HOME and XDG_CONFIG_HOME, so no real settings.ini, log or database is touched.</summary>
+    /// <summary>
+    /// The temporary HOME and XDG_CONFIG_HOME that test.runsettings gives the test host, so no real
+    /// settings.ini, log, registry or database is touched.
+    /// </summary>
     public static class TestEnv
     {
-        public static readonly string Home = Path.Combine(Path.GetTempPath(), "swmr-test-" + Guid.NewGuid().ToString("N"));
+        public const string Home = "/tmp/swmr-tests/home";
 
         static TestEnv()
         {
+            if (Environment.GetFolderPath(Environment.SpecialFolder.Personal) != Home)
+                throw new InvalidOperationException("Run the tests with dotnet test, which applies test.runsettings.");
+            if (Directory.Exists(Home)) Directory.Delete(Home, true);
             Directory.CreateDirectory(Home);
-            Environment.SetEnvironmentVariable("HOME", Home);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
         }
 
         /// <summary>Empties the data folders and the loaded settings, and returns a scratch folder.</summary>
