@@ -42,11 +42,6 @@ namespace SolidWorksModifyRecord.Tests
             Dialogs.Field<ListView>(_pane, "_list").Items.Cast<ListViewItem>().First(i => i.Text == id).Selected = true;
         }
 
-        private void Click(string text)
-        {
-            Dialogs.All<Button>(_pane).First(b => b.Text == text).PerformClick();
-        }
-
         private static Action<Form> Answer(DialogResult r)
         {
             return f => f.DialogResult = r;
@@ -105,7 +100,7 @@ namespace SolidWorksModifyRecord.Tests
                 Dialogs.Field<TextBox>(f, "_txtName").Text = "长轴";
             })))
             {
-                Click("编辑");
+                Dialogs.Press(_pane, "编辑");
                 Assert.Equal(1, d.Answered);
             }
             Assert.Null(_store.GetById("ML0001"));
@@ -118,7 +113,7 @@ namespace SolidWorksModifyRecord.Tests
         {
             using (var d = new Dialogs(Answer(DialogResult.OK)))
             {
-                Click("删除");
+                Dialogs.Press(_pane, "删除");
                 Assert.Equal(1, d.Answered);
             }
             Assert.Equal(3, _store.ListAll().Count);
@@ -126,9 +121,9 @@ namespace SolidWorksModifyRecord.Tests
             Select("ML0002");
             using (var d = new Dialogs(Answer(DialogResult.No), Answer(DialogResult.Yes)))
             {
-                Click("删除");
+                Dialogs.Press(_pane, "删除");
                 Assert.NotNull(_store.GetById("ML0002"));
-                Click("删除");
+                Dialogs.Press(_pane, "删除");
                 Assert.Equal(2, d.Answered);
             }
             Assert.Null(_store.GetById("ML0002"));
@@ -142,7 +137,7 @@ namespace SolidWorksModifyRecord.Tests
             Select("ML0003");
             using (var d = new Dialogs(Answer(DialogResult.OK)))
             {
-                Click("导出");
+                Dialogs.Press(_pane, "导出");
                 Assert.Equal(1, d.Answered);
             }
             Assert.Contains("修订文件号：ML0003", File.ReadAllText(Path.Combine(_dir, "out", "ML0003 D-300 A 轴套.txt")));

@@ -45,7 +45,7 @@ namespace SolidWorksModifyRecord.Tests
         private readonly Action<Form>[] _steps;
         private Form _last;
         private int _next;
-        private DateTime _deadline = DateTime.Now.AddSeconds(20);
+        private readonly DateTime _deadline = DateTime.Now.AddSeconds(20);
 
         public Dialogs(params Action<Form>[] steps)
         {
@@ -70,16 +70,10 @@ namespace SolidWorksModifyRecord.Tests
             _timer.Dispose();
         }
 
-        /// <summary>Presses the button of a message box or dialog that carries this text or result.</summary>
-        public static void Press(Form f, DialogResult result)
+        /// <summary>Presses the button with this text inside root.</summary>
+        public static void Press(Control root, string text)
         {
-            Button b = All<Button>(f).First(x => x.DialogResult == result || f.AcceptButton == x && result == DialogResult.OK);
-            b.PerformClick();
-        }
-
-        public static void Press(Form f, string text)
-        {
-            All<Button>(f).First(x => x.Text == text).PerformClick();
+            All<Button>(root).First(x => x.Text == text).PerformClick();
         }
 
         public static T Field<T>(object o, string name)
