@@ -72,6 +72,11 @@ namespace SolidWorksModifyRecord.Addin
             catch (Exception e)
             {
                 DiagLog.Error("ConnectToSW 失败", e);
+                // SOLIDWORKS does not call DisconnectFromSW after a failed connect, so the pane
+                // view and command group created so far are removed here.
+                if (_taskPane != null) _taskPane.Uninstall();
+                _taskPane = null;
+                DestroyMenuAndToolbar();
                 TryNotify("图纸修改记录插件加载失败：" + e.Message);
                 // Returning false tells SOLIDWORKS the add-in failed to load.
                 return false;
@@ -288,21 +293,21 @@ namespace SolidWorksModifyRecord.Addin
         [ComUnregisterFunction]
         public static void UnregisterFunction(Type t)
         {
-            // Missing keys are ignored, but any other exception stops the deletions that follow
-            // it; it is swallowed so unregistration still completes.
+            // Missing keys are ignored. Each machine-wide deletion has its own try, so a user
+            // without rights to HKCR/HKLM still gets the per-user keys removed.
             try
             {
                 string g = "{" + t.GUID.ToString() + "}";
-                Registry.ClassesRoot.DeleteSubKeyTree(@"CLSID\" + g, false);
+                try { Registry.ClassesRoot.DeleteSubKeyTree(@"CLSID\" + g, false); } catch { }
                 // Removes the whole ProgID key, including the CLSID subkey written during
                 // registration.
-                Registry.ClassesRoot.DeleteSubKeyTree(@"SolidWorksModifyRecord.TaskPaneControl", false);
+                try { Registry.ClassesRoot.DeleteSubKeyTree(@"SolidWorksModifyRecord.TaskPaneControl", false); } catch { }
 
-                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\SolidWorks\AddIns\" + g, false);
-                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Wow6432Node\SolidWorks\AddIns\" + g, false);
+                try { Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\SolidWorks\AddIns\" + g, false); } catch { }
+                try { Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Wow6432Node\SolidWorks\AddIns\" + g, false); } catch { }
                 Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\SolidWorks\AddIns\" + g, false);
 
-                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\SolidWorks\AddInsStartup\" + g, false);
+                try { Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\SolidWorks\AddInsStartup\" + g, false); } catch { }
                 Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\SolidWorks\AddInsStartup\" + g, false);
                 Registry.CurrentUser.DeleteSubKeyTree(@"Software\SOLIDWORKS\AddInsStartup\" + g, false);
             }

@@ -93,6 +93,7 @@ namespace SolidWorksModifyRecord.Core
             // Found becomes true only once a model object is in hand. Every earlier return leaves
             // Found false with Note saying why.
             pi.Found       = true;
+            pi.Note        = note;
             pi.ModelPath      = path ?? string.Empty;
             pi.Configuration = config ?? string.Empty;
             try { pi.ModelTitle = Path.GetFileName(pi.ModelPath); }

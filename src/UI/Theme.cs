@@ -46,7 +46,7 @@ namespace SolidWorksModifyRecord.UI
             DpiAwareness.Initialize(dpi);
 
             _ui = Make("Microsoft YaHei UI", 13, FontStyle.Regular);
-            _uiBold = Make("Microsoft YaHei UI", 13, FontStyle.Regular);
+            _uiBold = Make("Microsoft YaHei UI", 13, FontStyle.Bold);
             _small = Make("Microsoft YaHei UI", 13, FontStyle.Regular);
             _mono = Make("Consolas", 13, FontStyle.Regular);
         }

@@ -35,6 +35,8 @@ namespace SolidWorksModifyRecord.Tests
             Assert.Equal(new[] { "图纸修改记录…", "新建修改记录…", "刷新记录", "打开运行日志" }, group.Items.Select(i => i.Name));
             Assert.All(group.Items, i => Assert.True(i.EnableMethod == "EnableAlways" && sw.IsEnabled(i)));
             Assert.IsType<TaskPaneControl>(sw.Window.TaskPanes.TabPages.Cast<TabPage>().Single().Controls[0]);
+            // Installing the pane rebuilds the theme fonts.
+            Assert.True(Theme.UiFontBold.Bold && !Theme.UiFont.Bold);
 
             addin.DisconnectFromSW();
             Assert.Empty(sw.Commands.Groups);
