@@ -293,21 +293,21 @@ namespace SolidWorksModifyRecord.Addin
         [ComUnregisterFunction]
         public static void UnregisterFunction(Type t)
         {
-            // Missing keys are ignored. Each machine-wide deletion has its own try, so a user
-            // without rights to HKCR/HKLM still gets the per-user keys removed.
+            // Missing keys are ignored, but any other exception stops the deletions that follow
+            // it; it is swallowed so unregistration still completes.
             try
             {
                 string g = "{" + t.GUID.ToString() + "}";
-                try { Registry.ClassesRoot.DeleteSubKeyTree(@"CLSID\" + g, false); } catch { }
+                Registry.ClassesRoot.DeleteSubKeyTree(@"CLSID\" + g, false);
                 // Removes the whole ProgID key, including the CLSID subkey written during
                 // registration.
-                try { Registry.ClassesRoot.DeleteSubKeyTree(@"SolidWorksModifyRecord.TaskPaneControl", false); } catch { }
+                Registry.ClassesRoot.DeleteSubKeyTree(@"SolidWorksModifyRecord.TaskPaneControl", false);
 
-                try { Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\SolidWorks\AddIns\" + g, false); } catch { }
-                try { Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Wow6432Node\SolidWorks\AddIns\" + g, false); } catch { }
+                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\SolidWorks\AddIns\" + g, false);
+                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Wow6432Node\SolidWorks\AddIns\" + g, false);
                 Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\SolidWorks\AddIns\" + g, false);
 
-                try { Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\SolidWorks\AddInsStartup\" + g, false); } catch { }
+                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\SolidWorks\AddInsStartup\" + g, false);
                 Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\SolidWorks\AddInsStartup\" + g, false);
                 Registry.CurrentUser.DeleteSubKeyTree(@"Software\SOLIDWORKS\AddInsStartup\" + g, false);
             }
