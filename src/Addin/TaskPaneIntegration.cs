@@ -23,7 +23,7 @@ namespace SolidWorksModifyRecord.Addin
         private ITaskpaneView _view;
         private TaskPaneControl _control;
         /// <summary>安装时的显示器 DPI</summary>
-        private int _dpi = 96;
+        private int _dpi = DpiAwareness.BaseDpi;
 
         public TaskPaneIntegration(ISldWorks sw)
         {

@@ -49,7 +49,7 @@ namespace SolidWorksModifyRecord.Core
             };
             add(configuredPath);
             add(DocumentDb);
-            add(Path.Combine(DataDir, "drawing_modify.db"));
+            add(FallbackDb);
             return all;
         }
 

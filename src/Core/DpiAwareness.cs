@@ -15,7 +15,7 @@ namespace SolidWorksModifyRecord.Core
         /// One process-wide value, so windows on monitors with different DPI share whatever was set
         /// last.
         /// </summary>
-        private static int _dpi = 96;
+        private static int _dpi = BaseDpi;
 
         /// <summary>
         /// These match the Windows DPI_AWARENESS_CONTEXT pseudo-handle values.
@@ -65,7 +65,7 @@ namespace SolidWorksModifyRecord.Core
         // 设计坐标 → 当前窗口设备像素的比例。96 DPI 时为 1。
         public static float ScaleFor(int dpi)
         {
-            return dpi <= 0 ? 1f : dpi / 96f;
+            return dpi <= 0 ? 1f : dpi / (float)BaseDpi;
         }
 
         // 整数版：四舍五入，0 映射为 0。

@@ -117,7 +117,7 @@ namespace SolidWorksModifyRecord.Core
         /// "修订-图纸1" is first so the default write-back target and the first read key are the same
         /// property.
         /// </summary>
-        public static readonly string[] RevisionKeys    = { "修订-图纸1", "Revision", "修订", "版本", "Rev" };
+        public static readonly string[] RevisionKeys    = { DefaultRevisionProperty, "Revision", "修订", "版本", "Rev" };
 
         /// <summary>父件的图号/名称/编码候选键。</summary>
         public static readonly string[] ParentNumberKeys = { "DrawingNO", "DrawingNo", "图号" };

@@ -183,7 +183,7 @@ namespace SolidWorksModifyRecord.Core
                     sb.AppendLine("; DbPath = 留空则自动查找 Python 版的 drawing_modify.db");
                     sb.AppendLine("; RevisionProperty = 图纸上「版本/修订」的属性名，留空按候选名自动识别");
                     sb.AppendLine();
-                    sb.AppendLine("[记录]");
+                    sb.AppendLine("[" + SectionRecords + "]");
                     sb.AppendLine("DbPath = " + Get("DbPath"));
                     sb.AppendLine("Modifier = " + Get("Modifier"));
                     sb.AppendLine("RevisionProperty = " + Get("RevisionProperty"));

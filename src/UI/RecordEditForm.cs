@@ -224,7 +224,7 @@ namespace SolidWorksModifyRecord.UI
             };
             wbRow.Controls.Add(new Label { Text = "属性名：", AutoSize = true, Font = Theme.SmallFont, ForeColor = Theme.ForegroundDim, Margin = new Padding(0, 9, 2, 0) });
             // This default name is replaced whenever ApplyCurrentDrawing finds an open document.
-            _txtWriteBackProp = new TextBox { Width = 140, Margin = new Padding(0, 5, 0, 0), Text = "修订-图纸1" };
+            _txtWriteBackProp = new TextBox { Width = 140, Margin = new Padding(0, 5, 0, 0), Text = PropPick.DefaultRevisionProperty };
             wbRow.Controls.Add(_txtWriteBackProp);
             _root.Controls.Add(wbRow, 2, row);
             _root.SetColumnSpan(wbRow, 2);

@@ -11,7 +11,7 @@ namespace SolidWorksModifyRecord.UI
     public static class Theme
     {
         public static readonly Color UiBg = Color.White;
-        public const int BaseDpi = 96;
+        public const int BaseDpi = DpiAwareness.BaseDpi;
 
         public static readonly Color Background = Color.White;
         public static readonly Color Panel = Color.FromArgb(246, 247, 249);
