@@ -62,8 +62,7 @@ namespace SolidWorksModifyRecord
             try
             {
                 if (_swApp == null) return;
-                object frame = _swApp.Frame();
-                IFrame f = frame as IFrame;
+                IFrame f = _swApp.Frame() as IFrame;
                 if (f != null)
                 {
                     f.SetStatusBarText(text);

@@ -133,7 +133,7 @@ namespace SolidWorksModifyRecord.Core
             try
             {
                 IConfiguration cfg = doc.IGetActiveConfiguration();
-                string n = cfg == null ? null : (string)cfg.Name;
+                string n = cfg == null ? null : cfg.Name;
                 if (!string.IsNullOrEmpty(n)) scopes.Add(n);
             }
             catch { }
