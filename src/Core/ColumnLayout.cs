@@ -36,16 +36,16 @@ namespace SolidWorksModifyRecord.Core
 
             // 每列给定宽 floor，且不小于表头文字宽 + 内容呼吸垫 CellPad
             int[] cellTarget = new int[n];
-            int TotalTarget = 0;
+            int totalTarget = 0;
             for (int i = 0; i < n; i++)
             {
                 int t = Math.Max(floor[i], headerWidth[i] + CellPad);
                 if (t < MinColumnWidth) t = MinColumnWidth;
                 cellTarget[i] = t;
-                TotalTarget += t;
+                totalTarget += t;
             }
 
-            if (TotalTarget > avail)
+            if (totalTarget > avail)
             {
                 // 客户区容不下：不可拉伸列保持目标宽，可拉伸列分剩下的宽度。
                 int fixedTarget = 0;
@@ -94,7 +94,7 @@ namespace SolidWorksModifyRecord.Core
 
                 // 连可拉伸列的最小宽都放不下：所有列按目标宽等比缩小。
                 for (int i = 0; i < n; i++)
-                    w[i] = Math.Max(MinColumnWidth, (int)((long)cellTarget[i] * avail / TotalTarget));
+                    w[i] = Math.Max(MinColumnWidth, (int)((long)cellTarget[i] * avail / totalTarget));
 
                 // Raising columns to MinColumnWidth can push the sum past avail. Trimming takes
                 // one pixel at a time from the widest column above the minimum and stops once all
@@ -105,7 +105,7 @@ namespace SolidWorksModifyRecord.Core
 
             // 客户区比目标宽：多出来的余量按 growth 比例分给各列，
             // 零头全部给 growth 最大的那一列。
-            int spare = avail - TotalTarget;
+            int spare = avail - totalTarget;
             // Ties go to the lowest index. With every growth zero, column 0 takes the whole spare.
             int wIdx = 0;
             for (int i = 1; i < n; i++)

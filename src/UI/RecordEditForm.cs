@@ -167,15 +167,15 @@ namespace SolidWorksModifyRecord.UI
             // A manual read is not silent, so it reports what was filled in, or that no document
             // is open.
             btnFromDrawing.Click += delegate { ApplyCurrentDrawing(false); };
-            FlowLayoutPanel flow1 = new FlowLayoutPanel
+            FlowLayoutPanel fromDrawingRow = new FlowLayoutPanel
             {
                 AutoSize = true,
                 FlowDirection = FlowDirection.LeftToRight,
                 Margin = new Padding(0),
                 WrapContents = false
             };
-            flow1.Controls.Add(btnFromDrawing);
-            _root.Controls.Add(flow1, 3, row);
+            fromDrawingRow.Controls.Add(btnFromDrawing);
+            _root.Controls.Add(fromDrawingRow, 3, row);
             row++;
 
             // —— 修改原因 ——
